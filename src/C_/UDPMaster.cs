@@ -1,0 +1,78 @@
+using System;
+using System.Threading;
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
+
+namespace ScreenCaptureDotNet
+{
+	/// <summary>
+	/// Summary description for UDPMaster.
+	/// </summary>
+	public class UDPMaster
+	{	
+		public string mcastGroup;
+		public string port;
+		public Queue queue;
+		public Thread MasterThread;
+		public bool flag;
+
+		public UDPMaster(string mcastGroup, string port, Queue queue)
+		{
+			this.mcastGroup=mcastGroup;
+			this.queue=queue;
+			this.port=port;
+			flag=true;
+		}
+
+		public void startUDPMaster()
+		{
+			Thread TMaster = new Thread(new ThreadStart(RecvTh));
+			this.MasterThread=TMaster;
+			this.MasterThread.Start();
+		}
+		
+		public void TerminateMaster() 
+		{
+			this.MasterThread.Suspend();
+		}
+		public void ResumeMaster()
+		{
+			this.MasterThread.Resume();
+		}
+		public void StopMaster()
+		{
+			flag=false;
+		}
+		public void RecvTh()
+		{
+			int SIZE = 5000;
+			Socket sock =  new Socket(AddressFamily.InterNetwork, SocketType.Dgram,
+				ProtocolType.Udp);
+			IPEndPoint iep = new IPEndPoint(IPAddress.Any, Int32.Parse(port));
+			sock.Bind(iep);
+			IPAddress group = IPAddress.Parse(mcastGroup);
+			sock.SetSocketOption(SocketOptionLevel.IP,
+				SocketOptionName.AddMembership,
+				new MulticastOption(group,IPAddress.Any));
+
+			while(flag) 
+			{
+				int n;
+				byte[] packet_in = new byte[SIZE];
+				n = sock.Receive(packet_in);
+				byte[] packet_out = new byte[n];
+				for (int i = 0; i < n; i++)
+				{    
+					packet_out[i] = packet_in[i];
+				}
+				lock (queue.SyncRoot)
+				{
+					queue.Enqueue(packet_out);
+				}
+			}
+			sock.Close();
+		}
+	}
+}

@@ -1,0 +1,110 @@
+using System;
+using System.Threading;
+using System.Collections;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Win32;
+
+namespace ScreenCaptureDotNet
+{
+	/// <summary>
+	/// Summary description for UDPSlave.
+	/// </summary>
+
+	
+	public class UDPSlave
+	{
+		public string mcastGroup;
+		public string port;
+		public int npkts;
+		public int interval;
+		public Thread SlaveThread;
+		public Queue queue;
+		public int size;
+		public bool flag;
+
+		public UDPSlave(string mcastGroup, string port, Queue queue, int size) 
+		{
+			this.mcastGroup=mcastGroup;
+			this.port=port;
+			this.queue=queue;
+			this.size=size;
+			flag=true;
+		}
+
+		public void StartUDPSlave()
+		{
+			Thread Slave = new Thread(new ThreadStart(SendTh));
+			this.SlaveThread=Slave;
+			this.SlaveThread.Start();
+		}
+		
+		public void TerminateSlave() 
+		{
+			this.SlaveThread.Suspend();
+		}
+		public void ResumeSlave()
+		{
+			this.SlaveThread.Resume();
+		}
+		public void StopSlave()
+		{
+			flag=false;
+		}
+		public void buildSocket()
+		{
+		}
+		public void SendTh()
+		{
+
+			/*
+			   mcastGroup e' la stringa del gruppo multicast a cui mandare i pacchetti.
+			   port e' la stringa della porta del gruppo.
+			*/
+		IPAddress group;
+		bool send_condition=false;
+			try 
+			{
+				Console.WriteLine("MCAST Send on Group: {0} Port: {1}", mcastGroup, port);
+				
+				group=IPAddress.Parse(mcastGroup);
+				 
+				Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 
+					ProtocolType.Udp);
+				s.SetSocketOption(SocketOptionLevel.IP,
+					SocketOptionName.MulticastTimeToLive, 1);
+ 
+				byte [] packet_out = null;
+				IPEndPoint iep = new IPEndPoint(IPAddress.Parse(mcastGroup), Int32.Parse(port));
+
+				s.Connect(iep);
+
+				while (flag) 
+				{
+					Thread.Sleep(1);
+					lock (queue.SyncRoot)
+					{
+						if(queue.Count>0)
+						{
+							packet_out=(byte[])queue.Dequeue();
+							send_condition=true;
+						}
+					}
+					if(send_condition)
+					{
+						s.Send(packet_out,packet_out.Length, SocketFlags.None);
+						send_condition=false;
+					}
+					packet_out=null;
+				}
+				Console.WriteLine("Closing Connection...");
+				s.Close();
+			
+			} 
+			catch (Exception e) 
+			{
+				Console.Error.WriteLine(e.Message);
+			}
+		}
+	}
+}
