@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
+using DesktopSharing;
 
 namespace ScreenCaptureDotNet
 {
@@ -442,7 +443,7 @@ namespace ScreenCaptureDotNet
 			int pii_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
-			screen_shot=sc.PerformCapture(pi1_x,pi1_y,pii_x,pii_y);
+			screen_shot=sc.PerformCapture(pi1_x,pi1_y,pii_x-pi1_x,pii_y-pi1_y);
 			
 			// Converto l'immagine in JPEG e lo memorizzo nella variabile screen_shot
 			long q_level = Convert.ToInt32(qla_box.Text);
