@@ -4,6 +4,7 @@ using System.Collections;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.Win32;
+using DesktopSharing;
 
 namespace ScreenCaptureDotNet
 {
@@ -22,9 +23,11 @@ namespace ScreenCaptureDotNet
 		public Queue queue;
 		public int size;
 		public bool flag;
+		public Band banda;
 
-		public UDPSlave(string mcastGroup, string port, Queue queue, int size) 
+		public UDPSlave(string mcastGroup, string port, Queue queue, int size, Band banda) 
 		{
+			this.banda=banda;
 			this.mcastGroup=mcastGroup;
 			this.port=port;
 			this.queue=queue;
@@ -93,6 +96,10 @@ namespace ScreenCaptureDotNet
 					if(send_condition)
 					{
 						s.Send(packet_out,packet_out.Length, SocketFlags.None);
+						lock (banda)
+						{
+							banda.addByteInviati(packet_out.Length);
+						}
 						send_condition=false;
 					}
 					packet_out=null;

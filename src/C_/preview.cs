@@ -538,11 +538,14 @@ namespace ScreenCaptureDotNet
 			// Creo la coda di memoria appoggio per il multishotMgr
 			Queue multishotBuffer = new Queue();
 			Queue udpMemory = new Queue();
-			UDPSlave sl= new UDPSlave("224.5.6.7","5000", udpMemory,1024*10);
+			Queue mouseBuffer = new Queue();
+			// Creo la banda che conta i byte inviati dallo UDPSlave
+			Band banda = new Band();
+			UDPSlave sl= new UDPSlave("224.5.6.7","5000", udpMemory,1024*10,banda);
 			sl.StartUDPSlave();
 
 			// Istanzio il multishotMgr
-			multishot = new multishotMgr(multishotBuffer);
+			multishot = new multishotMgr(multishotBuffer, mouseBuffer);
 			// Configuro lo shotInfo
 			multishot.buildShotInfo(pii_y, pii_x, pi1_x, pi1_y, qla, qs, q);
 
@@ -551,7 +554,7 @@ namespace ScreenCaptureDotNet
 			multishot.StartMultiShot();
 			
 			// Istanzio l'imageMgr
-			imageMgr slice = new imageMgr(q,multishotBuffer, udpMemory);
+			imageMgr slice = new imageMgr(q,multishotBuffer, udpMemory, 5, qla, banda, 1000);
 			// Considerando che il numero di quadri in memoria rappresenta il
 			// numero di secondi effettivi per rendere compatibile lo streaming
 			// lo settiamo come frequenza di cattura
