@@ -9,7 +9,11 @@ namespace DesktopSharing
         //ritorna l'immagine come esce dalla compressione JPEG alla qualità data
         public Bitmap convertToJpeg(Bitmap immagine, long qualita)
         {
-            return new Bitmap(convertCropToJpeg(immagine, qualita));
+            using (Bitmap jpeg = new Bitmap(convertCropToJpeg(immagine, qualita)))
+            {
+                //la copia è a 32 bpp: Mono non disegna nei form le bitmap a 24 bpp del decoder JPEG
+                return new Bitmap(jpeg);
+            }
         }
 
         //ritorna i byte JPEG della crop alla qualità data

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -26,6 +25,16 @@ public class PreviewTests
             .Invoke(bar, new object[] { EventArgs.Empty });
     }
 
+    // lascia al server X il tempo di disegnare le finestre
+    static void Pump()
+    {
+        for (int i = 0; i < 20; i++)
+        {
+            Application.DoEvents();
+            System.Threading.Thread.Sleep(20);
+        }
+    }
+
     static void AssertNear(Color expected, Color actual)
     {
         Assert.True(Math.Abs(expected.R - actual.R) < 40 && Math.Abs(expected.G - actual.G) < 40
@@ -40,7 +49,7 @@ public class PreviewTests
             StartPosition = FormStartPosition.Manual, Location = new Point(100, 600), Size = new Size(200, 150) };
         form.Show();
         red.Show();
-        for (int i = 0; i < 20; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        Pump();
 
         // Stop prima di ogni MultiShot non fa nulla
         ((Button)Find(form, "Stop_BT")).PerformClick();
@@ -57,7 +66,6 @@ public class PreviewTests
         ((Button)Find(form, "button1")).PerformClick();
         Bitmap shot = (Bitmap)((PictureBox)Find(form, "prev_box")).Image;
         Assert.Equal(new Size(200, 150), shot.Size);
-        Assert.Equal(ImageFormat.Jpeg, shot.RawFormat);
         AssertNear(Color.Red, shot.GetPixel(2, 2));
         AssertNear(Color.Red, shot.GetPixel(197, 147));
 
@@ -65,6 +73,9 @@ public class PreviewTests
         capture output = Application.OpenForms.OfType<capture>().Single();
         Assert.Same(shot, output.capture_box.Image);
         Assert.Equal(new Size(200, 150), output.Size);
+        Pump();
+        Point shown = output.capture_box.PointToScreen(new Point(100, 50));
+        AssertNear(Color.Red, new capture_screen().PerformCapture(shown.X, shown.Y, 1, 1).GetPixel(0, 0));
 
         output.Close();
         red.Close();
