@@ -15,7 +15,7 @@ namespace DesktopSharing
             // Necessario per il supporto di Progettazione Windows Form
             //
             InitializeComponent();
-            // creo subito l'handle della capture_box perché prenda la dimensione dell'immagine appena la riceve
+            // con Mono la capture_box prende la dimensione dell'immagine solo se ha già l'handle: lo creo subito
             System.IntPtr handle = this.capture_box.Handle;
         }
 

@@ -17,6 +17,7 @@ namespace DesktopSharing
         {
             this.udpBuffer = udpBuffer;
             this.imageBuffer = imageBuffer;
+            this.frame = new Bitmap(1, 1);
         }
 
         public void StartVisThread()
@@ -52,18 +53,14 @@ namespace DesktopSharing
                         using (Bitmap crop = new Bitmap(new MemoryStream(packet_in, 8, packet_in.Length - 8)))
                         {
                             //il quadro cresce fino a contenere la crop più lontana
-                            if (frame == null || x + crop.Width > frame.Width || y + crop.Height > frame.Height)
+                            if (x + crop.Width > frame.Width || y + crop.Height > frame.Height)
                             {
-                                Bitmap nuovo = new Bitmap(Math.Max(x + crop.Width, frame == null ? 0 : frame.Width),
-                                                          Math.Max(y + crop.Height, frame == null ? 0 : frame.Height));
-                                if (frame != null)
+                                Bitmap nuovo = new Bitmap(Math.Max(x + crop.Width, frame.Width), Math.Max(y + crop.Height, frame.Height));
+                                using (Graphics g = Graphics.FromImage(nuovo))
                                 {
-                                    using (Graphics g = Graphics.FromImage(nuovo))
-                                    {
-                                        g.DrawImageUnscaled(frame, 0, 0);
-                                    }
-                                    frame.Dispose();
+                                    g.DrawImageUnscaled(frame, 0, 0);
                                 }
+                                frame.Dispose();
                                 frame = nuovo;
                             }
                             using (Graphics g = Graphics.FromImage(frame))
