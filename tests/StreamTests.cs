@@ -59,6 +59,17 @@ public class StreamTests
             .Concat(new imageConv().convertCropToJpeg(tile, 100).ToArray()).ToArray();
     }
 
+    // l'invio come lo unisce multishot_BT_Click, verso il gruppo del test
+    static imageMgr StartSending(string port, Queue frames, Band banda, out UDPSlave slave)
+    {
+        Queue toSlave = new Queue();
+        slave = new UDPSlave(Group, port, toSlave, 1024 * 10, banda);
+        slave.StartUDPSlave();
+        imageMgr slice = new imageMgr(3, frames, toSlave, 30, 100, banda, 1000);
+        slice.StartCropThread();
+        return slice;
+    }
+
     static void AssertNear(Color expected, Color actual)
     {
         Assert.True(Math.Abs(expected.R - actual.R) < 30 && Math.Abs(expected.G - actual.G) < 30
@@ -68,15 +79,13 @@ public class StreamTests
     [Fact]
     public void MultiShot_sends_every_tile_then_only_the_changed_ones()
     {
-        Queue frames = new Queue(), toSlave = new Queue(), received = new Queue();
+        Queue frames = new Queue(), received = new Queue();
         Band banda = new Band();
         UDPMaster master = new UDPMaster(Group, "5101", received);
         master.startUDPMaster();
         Thread.Sleep(200);
-        UDPSlave slave = new UDPSlave(Group, "5101", toSlave, 1024 * 10, banda);
-        slave.StartUDPSlave();
-        imageMgr slice = new imageMgr(3, frames, toSlave, 30, 100, banda, 1000);
-        slice.StartCropThread();
+        UDPSlave slave;
+        imageMgr slice = StartSending("5101", frames, banda, out slave);
 
         Bitmap frame = Tiles(3, 40, 30);
         Enqueue(frames, frame.Clone());
@@ -155,7 +164,7 @@ public class StreamTests
     [Fact]
     public void Ricevi_shows_the_received_tiles_in_the_output_window()
     {
-        Queue frames = new Queue(), toSlave = new Queue(), udpBuffer = new Queue(), imageBuffer = new Queue();
+        Queue frames = new Queue(), udpBuffer = new Queue(), imageBuffer = new Queue();
         Band banda = new Band();
         UDPMaster master = new UDPMaster(Group, "5102", udpBuffer);
         master.startUDPMaster();
@@ -163,10 +172,8 @@ public class StreamTests
         VisClass client = new VisClass(imageBuffer);
         client.StartVisClassThread();
         Thread.Sleep(200);
-        UDPSlave slave = new UDPSlave(Group, "5102", toSlave, 1024 * 10, banda);
-        slave.StartUDPSlave();
-        imageMgr slice = new imageMgr(3, frames, toSlave, 30, 100, banda, 1000);
-        slice.StartCropThread();
+        UDPSlave slave;
+        imageMgr slice = StartSending("5102", frames, banda, out slave);
 
         Bitmap frame = Tiles(3, 40, 30);
         Enqueue(frames, frame.Clone());
