@@ -136,9 +136,8 @@ public class StreamTests
         slave.ResumeSlave();
         Assert.True(Wait(() => received.Count == 1));
 
-        // lo UDPMaster esce dal ciclo alla ricezione seguente
+        // lo UDPMaster si ferma anche se non arriva più nulla
         master.StopMaster();
-        Enqueue(toSlave, new byte[] { 2 });
         Assert.True(master.MasterThread.Join(5000));
         slave.StopSlave();
         Assert.True(slave.SlaveThread.Join(5000));

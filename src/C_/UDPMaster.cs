@@ -17,6 +17,7 @@ namespace ScreenCaptureDotNet
 		public Queue queue;
 		public Thread MasterThread;
 		public bool flag;
+		public Socket sock;
 
 		public UDPMaster(string mcastGroup, string port, Queue queue)
 		{
@@ -44,33 +45,43 @@ namespace ScreenCaptureDotNet
 		public void StopMaster()
 		{
 			flag=false;
+			//chiudo il socket: la Receive in attesa si sblocca
+			if (sock!=null) sock.Close();
 		}
 		public void RecvTh()
 		{
 			int SIZE = 5000;
-			Socket sock =  new Socket(AddressFamily.InterNetwork, SocketType.Dgram,
+			sock =  new Socket(AddressFamily.InterNetwork, SocketType.Dgram,
 				ProtocolType.Udp);
-			IPEndPoint iep = new IPEndPoint(IPAddress.Any, Int32.Parse(port));
-			sock.Bind(iep);
-			IPAddress group = IPAddress.Parse(mcastGroup);
-			sock.SetSocketOption(SocketOptionLevel.IP,
-				SocketOptionName.AddMembership,
-				new MulticastOption(group,IPAddress.Any));
-
-			while(flag) 
+			try
 			{
-				int n;
-				byte[] packet_in = new byte[SIZE];
-				n = sock.Receive(packet_in);
-				byte[] packet_out = new byte[n];
-				for (int i = 0; i < n; i++)
-				{    
-					packet_out[i] = packet_in[i];
-				}
-				lock (queue.SyncRoot)
+				IPEndPoint iep = new IPEndPoint(IPAddress.Any, Int32.Parse(port));
+				sock.Bind(iep);
+				IPAddress group = IPAddress.Parse(mcastGroup);
+				sock.SetSocketOption(SocketOptionLevel.IP,
+					SocketOptionName.AddMembership,
+					new MulticastOption(group,IPAddress.Any));
+
+				while(flag) 
 				{
-					queue.Enqueue(packet_out);
+					int n;
+					byte[] packet_in = new byte[SIZE];
+					n = sock.Receive(packet_in);
+					byte[] packet_out = new byte[n];
+					for (int i = 0; i < n; i++)
+					{    
+						packet_out[i] = packet_in[i];
+					}
+					lock (queue.SyncRoot)
+					{
+						queue.Enqueue(packet_out);
+					}
 				}
+			}
+			catch (Exception e)
+			{
+				//la Receive interrotta da StopMaster non è un errore
+				if (flag) Console.Error.WriteLine(e.Message);
 			}
 			sock.Close();
 		}
