@@ -130,11 +130,13 @@ public class StreamTests
         Thread.Sleep(100);
 
         slave.TerminateSlave();
-        Enqueue(toSlave, new byte[] { 1 });
+        // un datagramma grande come la crop di pochi quadri per lato
+        Enqueue(toSlave, new byte[20000]);
         Thread.Sleep(300);
         Assert.Empty(received);
         slave.ResumeSlave();
         Assert.True(Wait(() => received.Count == 1));
+        Assert.Equal(20000, ((byte[])received.Peek()).Length);
 
         // lo UDPMaster si ferma anche se non arriva più nulla
         master.StopMaster();
@@ -195,7 +197,7 @@ public class StreamTests
     public void A_cut_datagram_is_skipped_and_the_next_one_drawn()
     {
         Queue udpBuffer = new Queue(), imageBuffer = new Queue();
-        // una crop grande che lo UDPMaster riceve tagliata a 5000 byte
+        // una crop grande arrivata tagliata a 5000 byte
         Random random = new Random(1);
         Bitmap noise = new Bitmap(100, 100);
         for (int x = 0; x < 100; x++)

@@ -50,7 +50,8 @@ namespace ScreenCaptureDotNet
 		}
 		public void RecvTh()
 		{
-			int SIZE = 5000;
+			//il datagramma UDP più grande: una crop di pochi quadri per lato non arriva tagliata
+			int SIZE = 65536;
 			sock =  new Socket(AddressFamily.InterNetwork, SocketType.Dgram,
 				ProtocolType.Udp);
 			try
