@@ -191,6 +191,8 @@ namespace DesktopSharing
                     {
                         while (queueFromCapture.Count > 0)
                         {
+                            //il quadro scavalcato da uno più recente va rilasciato
+                            if (bFlag) nextImage.Dispose();
                             nextImage = (Bitmap)(queueFromCapture.Dequeue());
 
                             bFlag = true;

@@ -87,12 +87,18 @@ public class StreamTests
         UDPSlave slave;
         imageMgr slice = StartSending("5101", frames, banda, out slave);
 
-        Bitmap frame = Tiles(3, 40, 30);
-        Enqueue(frames, frame.Clone());
+        Bitmap frame = Tiles(3, 40, 30), skipped = (Bitmap)frame.Clone();
+        // due quadri in coda insieme: si taglia il più recente e si rilascia l'altro
+        lock (frames.SyncRoot)
+        {
+            frames.Enqueue(skipped);
+            frames.Enqueue(frame.Clone());
+        }
         Assert.True(Wait(() => received.Count == 9));
         Thread.Sleep(300);
         byte[][] keyframe = Drain(received).Cast<byte[]>().ToArray();
         Assert.Equal(9, keyframe.Length);
+        Assert.Throws<ArgumentException>(() => skipped.Width);
         foreach (byte[] d in keyframe)
         {
             using (Bitmap tile = new Bitmap(new MemoryStream(d, 8, d.Length - 8)))
