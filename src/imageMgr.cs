@@ -19,6 +19,7 @@ namespace DesktopSharing
         public int       limiteBanda;
 
         private bool flag;
+        private long qualitaScelta;
 
 
         //costruttore
@@ -32,6 +33,7 @@ namespace DesktopSharing
             this.keyframemax      = keyframemax;
             this.flag             = true;
             this.qualita          = qualita;
+            this.qualitaScelta    = qualita;
             this.banda            = banda;
             this.limiteBanda      = limiteBanda;
                                         
@@ -179,6 +181,9 @@ namespace DesktopSharing
 
                         if (totalemedia > (limiteBanda - 10)) qualita -= 5;
                         if (totalemedia > limiteBanda) qualita -= 10;
+                        //sotto il limite la qualità risale fino a quella scelta, e non scende sotto lo 0
+                        if (totalemedia <= (limiteBanda - 10)) qualita = Math.Min(qualita + 5, qualitaScelta);
+                        if (qualita < 0) qualita = 0;
                         bandatime = DateTime.Now;
                     }
 

@@ -125,6 +125,21 @@ public class StreamTests
     }
 
     [Fact]
+    public void The_band_limit_lowers_the_quality_not_below_zero_and_lets_it_recover()
+    {
+        Band banda = new Band();
+        // 300 KB: 150 KB/s al controllo dopo 2 secondi, 75 KB/s a quello dopo 4
+        banda.addByteInviati(300 * 1024);
+        imageMgr slice = new imageMgr(3, new Queue(), new Queue(), 30, 10, banda, 100);
+        slice.StartCropThread();
+        Thread.Sleep(3000);
+        Assert.Equal(0, slice.qualita);
+        Thread.Sleep(2000);
+        Assert.Equal(5, slice.qualita);
+        slice.StopCropThread();
+    }
+
+    [Fact]
     public void The_udp_threads_pause_resume_and_stop()
     {
         Queue toSlave = new Queue(), received = new Queue();
