@@ -6,7 +6,7 @@ namespace DesktopSharing
     public class Band
     {
         private DateTime inizio;
-        private int byteInviati;
+        private long byteInviati;
 
         public Band()
         {
@@ -24,7 +24,7 @@ namespace DesktopSharing
             return (int)(DateTime.Now - inizio).TotalSeconds;
         }
 
-        public int getByteInviati()
+        public long getByteInviati()
         {
             return byteInviati;
         }

@@ -148,8 +148,8 @@ namespace DesktopSharing
                     bFlag = false;
 
                     int secondiImpiegati = 0;
-                    int totalemedia;
-                    int totalebytes = 0;
+                    long totalemedia;
+                    long totalebytes = 0;
 
                     lock (this)
                     {
