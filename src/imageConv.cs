@@ -29,6 +29,8 @@ namespace DesktopSharing
 
             MemoryStream memCrop = new MemoryStream();
             crop.Save(memCrop, jpeg, parametri);
+            //riporto lo stream all'inizio, da dove il decoder di convertToJpeg legge
+            memCrop.Position = 0;
             return memCrop;
         }
     }
