@@ -158,6 +158,12 @@ public class StreamTests
         slave.ResumeSlave();
         Assert.True(Wait(() => received.Count == 1));
         Assert.Equal(20000, ((byte[])received.Peek()).Length);
+        master.TerminateMaster();
+        Enqueue(toSlave, new byte[] { 2 });
+        Thread.Sleep(300);
+        Assert.Single(received);
+        master.ResumeMaster();
+        Assert.True(Wait(() => received.Count == 2));
 
         // lo UDPMaster si ferma anche se non arriva più nulla
         master.StopMaster();

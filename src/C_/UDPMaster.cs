@@ -17,6 +17,7 @@ namespace ScreenCaptureDotNet
 		public Queue queue;
 		public Thread MasterThread;
 		public bool flag;
+		public ManualResetEvent resumeEvent = new ManualResetEvent(true);
 		public Socket sock;
 
 		public UDPMaster(string mcastGroup, string port, Queue queue)
@@ -36,11 +37,12 @@ namespace ScreenCaptureDotNet
 		
 		public void TerminateMaster() 
 		{
-			this.MasterThread.Suspend();
+			//la pausa avviene nel ciclo, fuori dal lock della coda
+			this.resumeEvent.Reset();
 		}
 		public void ResumeMaster()
 		{
-			this.MasterThread.Resume();
+			this.resumeEvent.Set();
 		}
 		public void StopMaster()
 		{
@@ -73,6 +75,7 @@ namespace ScreenCaptureDotNet
 					{    
 						packet_out[i] = packet_in[i];
 					}
+					resumeEvent.WaitOne();
 					lock (queue.SyncRoot)
 					{
 						queue.Enqueue(packet_out);

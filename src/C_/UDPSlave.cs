@@ -23,6 +23,7 @@ namespace ScreenCaptureDotNet
 		public Queue queue;
 		public int size;
 		public bool flag;
+		public ManualResetEvent resumeEvent = new ManualResetEvent(true);
 		public Band banda;
 
 		public UDPSlave(string mcastGroup, string port, Queue queue, int size, Band banda) 
@@ -44,11 +45,12 @@ namespace ScreenCaptureDotNet
 		
 		public void TerminateSlave() 
 		{
-			this.SlaveThread.Suspend();
+			//la pausa avviene nel ciclo, fuori dal lock della coda
+			this.resumeEvent.Reset();
 		}
 		public void ResumeSlave()
 		{
-			this.SlaveThread.Resume();
+			this.resumeEvent.Set();
 		}
 		public void StopSlave()
 		{
@@ -85,6 +87,7 @@ namespace ScreenCaptureDotNet
 				while (flag) 
 				{
 					Thread.Sleep(1);
+					resumeEvent.WaitOne();
 					lock (queue.SyncRoot)
 					{
 						if(queue.Count>0)
