@@ -65,10 +65,11 @@ namespace ScreenCaptureDotNet
 					SocketOptionName.AddMembership,
 					new MulticastOption(group,IPAddress.Any));
 
+				//un solo buffer di ricezione: ogni pacchetto ne è copiato
+				byte[] packet_in = new byte[SIZE];
 				while(flag) 
 				{
 					int n;
-					byte[] packet_in = new byte[SIZE];
 					n = sock.Receive(packet_in);
 					byte[] packet_out = new byte[n];
 					for (int i = 0; i < n; i++)
