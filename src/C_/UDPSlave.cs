@@ -68,13 +68,14 @@ namespace ScreenCaptureDotNet
 			*/
 		IPAddress group;
 		bool send_condition=false;
+		Socket s = null;
 			try 
 			{
 				Console.WriteLine("MCAST Send on Group: {0} Port: {1}", mcastGroup, port);
 				
 				group=IPAddress.Parse(mcastGroup);
 				 
-				Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 
+				s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, 
 					ProtocolType.Udp);
 				s.SetSocketOption(SocketOptionLevel.IP,
 					SocketOptionName.MulticastTimeToLive, 1);
@@ -114,6 +115,8 @@ namespace ScreenCaptureDotNet
 			catch (Exception e) 
 			{
 				Console.Error.WriteLine(e.Message);
+				//un errore di invio chiude comunque il socket
+				if (s!=null) s.Close();
 			}
 		}
 	}
