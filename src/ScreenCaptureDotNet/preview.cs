@@ -439,11 +439,11 @@ namespace ScreenCaptureDotNet
 		{
 			capture_screen sc = new capture_screen();
 			// Ricavo le coordinate per lo screen capture
-			int pii_y = Convert.ToInt32(pf_y.Text);
-			int pii_x = Convert.ToInt32(pf_x.Text);
+			int pf1_y = Convert.ToInt32(pf_y.Text);
+			int pf1_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
-			screen_shot=sc.PerformCapture(pi1_x,pi1_y,pii_x-pi1_x,pii_y-pi1_y);
+			screen_shot=sc.PerformCapture(pi1_x,pi1_y,pf1_x-pi1_x,pf1_y-pi1_y);
 			
 			// Converto l'immagine in JPEG e lo memorizzo nella variabile screen_shot
 			long q_level = Convert.ToInt32(qla_box.Text);
@@ -458,8 +458,8 @@ namespace ScreenCaptureDotNet
 		{
 			pi_x.Text = pi_x_track.Value.ToString();
 			capture_screen sc = new capture_screen();
-			int pii_y = Convert.ToInt32(pf_y.Text);
-			int pii_x = Convert.ToInt32(pf_x.Text);
+			int pf1_y = Convert.ToInt32(pf_y.Text);
+			int pf1_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
@@ -468,8 +468,8 @@ namespace ScreenCaptureDotNet
 		{
 			pi_y.Text = pi_y_track.Value.ToString();
 			capture_screen sc = new capture_screen();
-			int pii_y = Convert.ToInt32(pf_y.Text);
-			int pii_x = Convert.ToInt32(pf_x.Text);
+			int pf1_y = Convert.ToInt32(pf_y.Text);
+			int pf1_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
@@ -478,8 +478,8 @@ namespace ScreenCaptureDotNet
 		{
 			pf_x.Text = pf_x_track.Value.ToString();
 			capture_screen sc = new capture_screen();
-			int pii_y = Convert.ToInt32(pf_y.Text);
-			int pii_x = Convert.ToInt32(pf_x.Text);
+			int pf1_y = Convert.ToInt32(pf_y.Text);
+			int pf1_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
@@ -488,8 +488,8 @@ namespace ScreenCaptureDotNet
 		{
 			pf_y.Text = pf_y_track.Value.ToString();
 			capture_screen sc = new capture_screen();
-			int pii_y = Convert.ToInt32(pf_y.Text);
-			int pii_x = Convert.ToInt32(pf_x.Text);
+			int pf1_y = Convert.ToInt32(pf_y.Text);
+			int pf1_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
@@ -511,8 +511,8 @@ namespace ScreenCaptureDotNet
 		{
 			qla_box.Text = qla_track.Value.ToString();
 			capture_screen sc = new capture_screen();
-			int pii_y = Convert.ToInt32(pf_y.Text);
-			int pii_x = Convert.ToInt32(pf_x.Text);
+			int pf1_y = Convert.ToInt32(pf_y.Text);
+			int pf1_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
@@ -525,8 +525,8 @@ namespace ScreenCaptureDotNet
 		private void multishot_BT_Click(object sender, System.EventArgs e)
 		{
 			// prendo le coordinate dell'area da catturare
-			int pii_y = Convert.ToInt32(pf_y.Text);
-			int pii_x = Convert.ToInt32(pf_x.Text);
+			int pf1_y = Convert.ToInt32(pf_y.Text);
+			int pf1_x = Convert.ToInt32(pf_x.Text);
 			int pi1_x = Convert.ToInt32(pi_x.Text);
 			int pi1_y = Convert.ToInt32(pi_y.Text);
 			// Leggo il parametro di qualità dal form
@@ -547,7 +547,7 @@ namespace ScreenCaptureDotNet
 			// Istanzio il multishotMgr
 			multishot = new multishotMgr(multishotBuffer, mouseBuffer);
 			// Configuro lo shotInfo
-			multishot.buildShotInfo(pii_y, pii_x, pi1_x, pi1_y, qla, qs, q);
+			multishot.buildShotInfo(pf1_y, pf1_x, pi1_x, pi1_y, qla, qs, q);
 
 
 			// Avvio la generazione dei frame
