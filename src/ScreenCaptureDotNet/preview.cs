@@ -457,41 +457,21 @@ namespace ScreenCaptureDotNet
 		private void pi_x_track_Scroll(object sender, System.EventArgs e)
 		{
 			pi_x.Text = pi_x_track.Value.ToString();
-			capture_screen sc = new capture_screen();
-			int pf1_y = Convert.ToInt32(pf_y.Text);
-			int pf1_x = Convert.ToInt32(pf_x.Text);
-			int pi1_x = Convert.ToInt32(pi_x.Text);
-			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
 
 		private void pi_y_track_Scroll(object sender, System.EventArgs e)
 		{
 			pi_y.Text = pi_y_track.Value.ToString();
-			capture_screen sc = new capture_screen();
-			int pf1_y = Convert.ToInt32(pf_y.Text);
-			int pf1_x = Convert.ToInt32(pf_x.Text);
-			int pi1_x = Convert.ToInt32(pi_x.Text);
-			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
 
 		private void pf_x_track_Scroll(object sender, System.EventArgs e)
 		{
 			pf_x.Text = pf_x_track.Value.ToString();
-			capture_screen sc = new capture_screen();
-			int pf1_y = Convert.ToInt32(pf_y.Text);
-			int pf1_x = Convert.ToInt32(pf_x.Text);
-			int pi1_x = Convert.ToInt32(pi_x.Text);
-			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
 
 		private void pf_y_track_Scroll(object sender, System.EventArgs e)
 		{
 			pf_y.Text = pf_y_track.Value.ToString();
-			capture_screen sc = new capture_screen();
-			int pf1_y = Convert.ToInt32(pf_y.Text);
-			int pf1_x = Convert.ToInt32(pf_x.Text);
-			int pi1_x = Convert.ToInt32(pi_x.Text);
-			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
 
 		private void button2_Click(object sender, System.EventArgs e)
@@ -510,11 +490,6 @@ namespace ScreenCaptureDotNet
 		private void qla_track_Scroll(object sender, System.EventArgs e)
 		{
 			qla_box.Text = qla_track.Value.ToString();
-			capture_screen sc = new capture_screen();
-			int pf1_y = Convert.ToInt32(pf_y.Text);
-			int pf1_x = Convert.ToInt32(pf_x.Text);
-			int pi1_x = Convert.ToInt32(pi_x.Text);
-			int pi1_y = Convert.ToInt32(pi_y.Text);
 		}
 
 		private void quadrTrack_Scroll(object sender, System.EventArgs e)
