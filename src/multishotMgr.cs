@@ -14,7 +14,7 @@ namespace DesktopSharing
         public capture cap_form;
         public capture_screen cap;
         public Thread MultiShotThread;
-        public int height, width, left, right, nq;
+        public int bottom, right, left, top, nq;
         public long qualita;
         public int qs;
         public bool flag;
@@ -40,13 +40,13 @@ namespace DesktopSharing
             this.MultiShotThread.Join();
         }
 
-        public void buildShotInfo(int height, int width, int left, int right, long qualita, int qs, int nq)
+        public void buildShotInfo(int bottom, int right, int left, int top, long qualita, int qs, int nq)
         {
-            this.height = height;
+            this.bottom = bottom;
             this.left = left;
             this.qualita = qualita;
+            this.top = top;
             this.right = right;
-            this.width = width;
             this.nq = nq;
             this.qs = 1000 / qs;
         }
@@ -79,11 +79,11 @@ namespace DesktopSharing
                         flag_thread = this.flag;
                     }
                     Thread.Sleep(qs);
-                    new_capture = cap.PerformCapture(left, right, width - left, height - right);
+                    new_capture = cap.PerformCapture(left, top, right - left, bottom - top);
                     mousepos = new mousePointer();
                     pos = mousepos.getPosition();
                     pos.X = pos.X - left;
-                    pos.Y = pos.Y - right;
+                    pos.Y = pos.Y - top;
 
                     //aggiungo l'immagine alla lista in input
                     lock (queue.SyncRoot)
