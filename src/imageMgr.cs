@@ -105,10 +105,10 @@ namespace DesktopSharing
         }
 
         //mi ritaglia il bitmap
-        public Bitmap getCropByValue(Bitmap srcBitmap, int wstart, int hstart, int wend, int hend)
+        public Bitmap getCropByValue(Bitmap srcBitmap, int wstart, int hstart, int width, int height)
         {
             Bitmap cropBitmap = null;
-            RectangleF cropArea = new RectangleF(wstart, hstart, wend, hend);
+            RectangleF cropArea = new RectangleF(wstart, hstart, width, height);
             PixelFormat pf = srcBitmap.PixelFormat;
             cropBitmap = srcBitmap.Clone(cropArea, pf);
             return cropBitmap;
@@ -216,8 +216,8 @@ namespace DesktopSharing
                         int width = next.Width / nCrops;
                         int height = next.Height / nCrops;
 
-                        int widthcorrento = width;
-                        int heightcorrento = height;
+                        int widthcorrente = width;
+                        int heightcorrente = height;
 
                         // se sono passati più di tot secondi invio keyframe
                         TimeSpan difftime1 = nowdate1 - eventcreate;
@@ -235,26 +235,26 @@ namespace DesktopSharing
                         if (!keyframeflag)
                         {
 
-                            for (int h_crop = 0; h_crop < next.Height; h_crop += heightcorrento)
+                            for (int h_crop = 0; h_crop < next.Height; h_crop += heightcorrente)
                             {
-                                for (int w_crop = 0; w_crop < next.Width; w_crop += widthcorrento)
+                                for (int w_crop = 0; w_crop < next.Width; w_crop += widthcorrente)
                                 {
                                     Boolean esito = false;
 
                                     int wcorretto = next.Width - w_crop;
                                     int hcorretto = next.Height - h_crop;
 
-                                    if (wcorretto < widthcorrento) widthcorrento = wcorretto;
-                                    if (hcorretto < heightcorrento) heightcorrento = hcorretto;
+                                    if (wcorretto < widthcorrente) widthcorrente = wcorretto;
+                                    if (hcorretto < heightcorrente) heightcorrente = hcorretto;
 
 
                                     //assegnamenti per le crop
-                                    Crop_v = getCropByValue(next, w_crop, h_crop, widthcorrento, heightcorrento);
+                                    Crop_v = getCropByValue(next, w_crop, h_crop, widthcorrente, heightcorrente);
 
                                     if (preImage != null)
                                     {
-                                        Crop_s = getCropByValue(preImage, w_crop, h_crop, widthcorrento, 
-                                                                heightcorrento);
+                                        Crop_s = getCropByValue(preImage, w_crop, h_crop, widthcorrente, 
+                                                                heightcorrente);
 
                                         esito = CropEquals(Crop_v, Crop_s);
                                         Crop_s.Dispose();
@@ -262,8 +262,8 @@ namespace DesktopSharing
 
                                     //Dispose dei crop per non occupare memoria.
                                     Crop_s.Dispose();
-                                    widthcorrento = width;
-                                    heightcorrento = height;
+                                    widthcorrente = width;
+                                    heightcorrente = height;
 
                                     if (!esito)
                                     {
@@ -319,19 +319,19 @@ namespace DesktopSharing
                         else
                         { //keyframe
                             int totalebytinelframe = 0;
-                            for (int o = 0; o < next.Height; o += heightcorrento)
+                            for (int o = 0; o < next.Height; o += heightcorrente)
                             {
-                                for (int p = 0; p < next.Width; p += widthcorrento)
+                                for (int p = 0; p < next.Width; p += widthcorrente)
                                 {
                                     int wcorretto = next.Width - p;
                                     int hcorretto = next.Height - o;
 
-                                    if (wcorretto < widthcorrento) widthcorrento = wcorretto;
-                                    if (hcorretto < heightcorrento) heightcorrento = hcorretto;
+                                    if (wcorretto < widthcorrente) widthcorrente = wcorretto;
+                                    if (hcorretto < heightcorrente) heightcorrente = hcorretto;
 
-                                    Crop_v = getCropByValue(next, p, o, widthcorrento, heightcorrento);
-                                    widthcorrento = width;
-                                    heightcorrento = height;
+                                    Crop_v = getCropByValue(next, p, o, widthcorrente, heightcorrente);
+                                    widthcorrente = width;
+                                    heightcorrente = height;
 
                                     MemoryStream memCrop = new MemoryStream();
                                     memCrop = converter.convertCropToJpeg(Crop_v, qualita);
