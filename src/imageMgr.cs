@@ -124,7 +124,6 @@ namespace DesktopSharing
             int k = 0;
             Bitmap Crop_s = null; Bitmap Crop_v = null;
             byte[] CropImageB;
-            int tmp = 0;
             bool keyframeflag = true;
             bool flag_thread = true;
             bool bFlag = false;
@@ -226,7 +225,6 @@ namespace DesktopSharing
                         {
                             eventcreate = DateTime.Now;
                             keyframeflag = true;
-                            tmp++;
                         }
 
                         if (queuePrecedenti.Count > 0) preImage = (Bitmap)queuePrecedenti.Dequeue();
@@ -268,8 +266,7 @@ namespace DesktopSharing
                                     if (!esito)
                                     {
                                         //getting byte array of jpeg crop image
-                                        MemoryStream memCrop = new MemoryStream();
-                                        memCrop = converter.convertCropToJpeg(Crop_v, qualita);
+                                        MemoryStream memCrop = converter.convertCropToJpeg(Crop_v, qualita);
                                         CropImageB = memCrop.ToArray();
                                         memCrop.Close();
 
@@ -318,7 +315,6 @@ namespace DesktopSharing
                         }
                         else
                         { //keyframe
-                            int totalebytinelframe = 0;
                             for (int o = 0; o < next.Height; o += heightcorrente)
                             {
                                 for (int p = 0; p < next.Width; p += widthcorrente)
@@ -333,8 +329,7 @@ namespace DesktopSharing
                                     widthcorrente = width;
                                     heightcorrente = height;
 
-                                    MemoryStream memCrop = new MemoryStream();
-                                    memCrop = converter.convertCropToJpeg(Crop_v, qualita);
+                                    MemoryStream memCrop = converter.convertCropToJpeg(Crop_v, qualita);
                                     CropImageB = memCrop.ToArray();
                                     memCrop.Close();
                                     Crop_v.Dispose();
@@ -369,7 +364,6 @@ namespace DesktopSharing
                                     {
                                         queueToUDPSlave.Enqueue(bytes_to_send_slave);
                                     }
-                                    totalebytinelframe += bytes_to_send_slave.Length;
                                     bytes_to_send_slave = null;
                                     CropImageB = null;
 
