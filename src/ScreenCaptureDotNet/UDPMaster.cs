@@ -30,8 +30,7 @@ namespace ScreenCaptureDotNet
 
 		public void startUDPMaster()
 		{
-			Thread TMaster = new Thread(new ThreadStart(RecvTh));
-			this.MasterThread=TMaster;
+			this.MasterThread=new Thread(new ThreadStart(RecvTh));
 			this.MasterThread.Start();
 		}
 		
@@ -69,8 +68,7 @@ namespace ScreenCaptureDotNet
 				byte[] packet_in = new byte[SIZE];
 				while(flag) 
 				{
-					int n;
-					n = sock.Receive(packet_in);
+					int n = sock.Receive(packet_in);
 					byte[] packet_out = new byte[n];
 					for (int i = 0; i < n; i++)
 					{    

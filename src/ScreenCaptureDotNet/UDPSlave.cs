@@ -38,8 +38,7 @@ namespace ScreenCaptureDotNet
 
 		public void StartUDPSlave()
 		{
-			Thread Slave = new Thread(new ThreadStart(SendTh));
-			this.SlaveThread=Slave;
+			this.SlaveThread=new Thread(new ThreadStart(SendTh));
 			this.SlaveThread.Start();
 		}
 		
@@ -81,7 +80,7 @@ namespace ScreenCaptureDotNet
 					SocketOptionName.MulticastTimeToLive, 1);
  
 				byte [] packet_out = null;
-				IPEndPoint iep = new IPEndPoint(IPAddress.Parse(mcastGroup), Int32.Parse(port));
+				IPEndPoint iep = new IPEndPoint(group, Int32.Parse(port));
 
 				s.Connect(iep);
 
