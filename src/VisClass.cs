@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Threading;
 using System.Drawing;
@@ -41,13 +42,23 @@ namespace DesktopSharing
                         ultimo = (Bitmap)imageBuffer.Dequeue();
                     }
                 }
-                if (ultimo != null) output.BeginInvoke(new MethodInvoker(delegate
+                if (ultimo == null) continue;
+                try
                 {
-                    Image precedente = output.capture_box.Image;
-                    output.capture_box.Image = ultimo;
-                    output.ClientSize = output.capture_box.Size;
-                    if (precedente != null) precedente.Dispose();
-                }));
+                    output.BeginInvoke(new MethodInvoker(delegate
+                    {
+                        Image precedente = output.capture_box.Image;
+                        output.capture_box.Image = ultimo;
+                        output.ClientSize = output.capture_box.Size;
+                        if (precedente != null) precedente.Dispose();
+                    }));
+                }
+                catch (InvalidOperationException)
+                {
+                    //il form OUTPUT si è chiuso dopo il controllo del ciclo
+                    ultimo.Dispose();
+                    break;
+                }
             }
         }
     }

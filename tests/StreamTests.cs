@@ -217,7 +217,17 @@ public class StreamTests
         slice.StopCropThread();
         slave.StopSlave();
         master.StopMaster();
-        client.output.Close();
+        // il form OUTPUT si chiude mentre il thread prende un quadro: il thread finisce senza errori
+        bool errore = false;
+        AppDomain.CurrentDomain.UnhandledException += (o, a) => errore = true;
+        lock (imageBuffer.SyncRoot)
+        {
+            imageBuffer.Enqueue(frame.Clone());
+            Thread.Sleep(100);
+            client.output.Close();
+        }
+        Assert.True(client.VisClassThread.Join(2000));
+        Assert.False(errore);
     }
 
     [Fact]
