@@ -63,13 +63,13 @@ public class PreviewTests
         Assert.Equal(new[] { "100", "600", "300", "750", "50", "7", "3" },
             new[] { "pi_x", "pi_y", "pf_x", "pf_y", "qla_box", "quadrBox", "qs_Box" }.Select(n => Find(form, n).Text));
 
-        ((Button)Find(form, "preview_BT")).PerformClick();
+        ((Button)Find(form, "button1")).PerformClick();
         Bitmap shot = (Bitmap)((PictureBox)Find(form, "prev_box")).Image;
         Assert.Equal(new Size(200, 150), shot.Size);
         AssertNear(Color.Red, shot.GetPixel(2, 2));
         AssertNear(Color.Red, shot.GetPixel(197, 147));
 
-        ((Button)Find(form, "capture_BT")).PerformClick();
+        ((Button)Find(form, "button2")).PerformClick();
         capture output = Application.OpenForms.OfType<capture>().Single();
         Assert.Same(shot, output.capture_box.Image);
         Assert.Equal(new Size(200, 150), output.Size);

@@ -20,9 +20,9 @@ namespace ScreenCaptureDotNet
 		private System.Windows.Forms.TextBox pi_y;
 		private System.Windows.Forms.TextBox pf_x;
 		private System.Windows.Forms.TextBox pf_y;
-		private System.Windows.Forms.Button preview_BT;
+		private System.Windows.Forms.Button button1;
 		private System.Windows.Forms.PictureBox prev_box;
-		private System.Windows.Forms.Button capture_BT;
+		private System.Windows.Forms.Button button2;
 		private System.Windows.Forms.TrackBar pi_x_track;
 		private System.Windows.Forms.TrackBar pi_y_track;
 		private System.Windows.Forms.TrackBar pf_x_track;
@@ -43,7 +43,7 @@ namespace ScreenCaptureDotNet
 		private System.Windows.Forms.Label label10;
 		private System.Windows.Forms.TextBox qs_Box;
 		private System.Windows.Forms.TrackBar qs_track;
-		private System.Windows.Forms.Button ricevi_BT;
+		private System.Windows.Forms.Button button3;
 		private multishotMgr multishot;
 
 
@@ -90,9 +90,9 @@ namespace ScreenCaptureDotNet
 			this.pi_y = new System.Windows.Forms.TextBox();
 			this.pf_x = new System.Windows.Forms.TextBox();
 			this.pf_y = new System.Windows.Forms.TextBox();
-			this.preview_BT = new System.Windows.Forms.Button();
+			this.button1 = new System.Windows.Forms.Button();
 			this.prev_box = new System.Windows.Forms.PictureBox();
-			this.capture_BT = new System.Windows.Forms.Button();
+			this.button2 = new System.Windows.Forms.Button();
 			this.pi_x_track = new System.Windows.Forms.TrackBar();
 			this.pi_y_track = new System.Windows.Forms.TrackBar();
 			this.pf_x_track = new System.Windows.Forms.TrackBar();
@@ -111,7 +111,7 @@ namespace ScreenCaptureDotNet
 			this.label10 = new System.Windows.Forms.Label();
 			this.qs_Box = new System.Windows.Forms.TextBox();
 			this.qs_track = new System.Windows.Forms.TrackBar();
-			this.ricevi_BT = new System.Windows.Forms.Button();
+			this.button3 = new System.Windows.Forms.Button();
 			((System.ComponentModel.ISupportInitialize)(this.pi_x_track)).BeginInit();
 			((System.ComponentModel.ISupportInitialize)(this.pi_y_track)).BeginInit();
 			((System.ComponentModel.ISupportInitialize)(this.pf_x_track)).BeginInit();
@@ -185,14 +185,14 @@ namespace ScreenCaptureDotNet
 			this.pf_y.TabIndex = 7;
 			this.pf_y.Text = "768";
 			// 
-			// preview_BT
+			// button1
 			// 
-			this.preview_BT.Location = new System.Drawing.Point(448, 272);
-			this.preview_BT.Name = "preview_BT";
-			this.preview_BT.Size = new System.Drawing.Size(328, 32);
-			this.preview_BT.TabIndex = 8;
-			this.preview_BT.Text = "Preview";
-			this.preview_BT.Click += new System.EventHandler(this.preview_BT_Click);
+			this.button1.Location = new System.Drawing.Point(448, 272);
+			this.button1.Name = "button1";
+			this.button1.Size = new System.Drawing.Size(328, 32);
+			this.button1.TabIndex = 8;
+			this.button1.Text = "Preview";
+			this.button1.Click += new System.EventHandler(this.button1_Click);
 			// 
 			// prev_box
 			// 
@@ -203,14 +203,14 @@ namespace ScreenCaptureDotNet
 			this.prev_box.TabIndex = 9;
 			this.prev_box.TabStop = false;
 			// 
-			// capture_BT
+			// button2
 			// 
-			this.capture_BT.Location = new System.Drawing.Point(448, 320);
-			this.capture_BT.Name = "capture_BT";
-			this.capture_BT.Size = new System.Drawing.Size(328, 32);
-			this.capture_BT.TabIndex = 10;
-			this.capture_BT.Text = "Capture";
-			this.capture_BT.Click += new System.EventHandler(this.capture_BT_Click);
+			this.button2.Location = new System.Drawing.Point(448, 320);
+			this.button2.Name = "button2";
+			this.button2.Size = new System.Drawing.Size(328, 32);
+			this.button2.TabIndex = 10;
+			this.button2.Text = "Capture";
+			this.button2.Click += new System.EventHandler(this.button2_Click);
 			// 
 			// pi_x_track
 			// 
@@ -378,20 +378,20 @@ namespace ScreenCaptureDotNet
 			this.qs_track.Value = 1;
 			this.qs_track.Scroll += new System.EventHandler(this.qs_track_Scroll);
 			// 
-			// ricevi_BT
+			// button3
 			// 
-			this.ricevi_BT.Location = new System.Drawing.Point(448, 464);
-			this.ricevi_BT.Name = "ricevi_BT";
-			this.ricevi_BT.Size = new System.Drawing.Size(328, 32);
-			this.ricevi_BT.TabIndex = 29;
-			this.ricevi_BT.Text = "Ricevi";
-			this.ricevi_BT.Click += new System.EventHandler(this.ricevi_BT_Click);
+			this.button3.Location = new System.Drawing.Point(448, 464);
+			this.button3.Name = "button3";
+			this.button3.Size = new System.Drawing.Size(328, 32);
+			this.button3.TabIndex = 29;
+			this.button3.Text = "Ricevi";
+			this.button3.Click += new System.EventHandler(this.button3_Click);
 			// 
 			// preview
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.ClientSize = new System.Drawing.Size(808, 510);
-			this.Controls.Add(this.ricevi_BT);
+			this.Controls.Add(this.button3);
 			this.Controls.Add(this.qs_track);
 			this.Controls.Add(this.qs_Box);
 			this.Controls.Add(this.label10);
@@ -410,9 +410,9 @@ namespace ScreenCaptureDotNet
 			this.Controls.Add(this.pf_x_track);
 			this.Controls.Add(this.pi_y_track);
 			this.Controls.Add(this.pi_x_track);
-			this.Controls.Add(this.capture_BT);
+			this.Controls.Add(this.button2);
 			this.Controls.Add(this.prev_box);
-			this.Controls.Add(this.preview_BT);
+			this.Controls.Add(this.button1);
 			this.Controls.Add(this.pf_y);
 			this.Controls.Add(this.pf_x);
 			this.Controls.Add(this.pi_y);
@@ -435,7 +435,7 @@ namespace ScreenCaptureDotNet
 		}
 		#endregion
 
-		private void preview_BT_Click(object sender, System.EventArgs e)
+		private void button1_Click(object sender, System.EventArgs e)
 		{
 			capture_screen sc = new capture_screen();
 			// Ricavo le coordinate per lo screen capture
@@ -474,7 +474,7 @@ namespace ScreenCaptureDotNet
 			pf_y.Text = pf_y_track.Value.ToString();
 		}
 
-		private void capture_BT_Click(object sender, System.EventArgs e)
+		private void button2_Click(object sender, System.EventArgs e)
 		{
 			// Apro il form OUTPUT
 			capture output = new capture();
@@ -551,7 +551,7 @@ namespace ScreenCaptureDotNet
 			qs_Box.Text = qs_track.Value.ToString();
 		}
 
-		private void ricevi_BT_Click(object sender, System.EventArgs e)
+		private void button3_Click(object sender, System.EventArgs e)
 		{
 			Queue udpBuffer = new Queue();
 			Queue imageBuffer= new Queue();
